@@ -1,0 +1,5 @@
+using System;
+using System.Linq;
+using Core = GeoDraftSheets.Core;
+using UI = GeoDraftSheets.UI;
+namespace GeoDraftSheets.Cad; internal static class PlannerBridge{ internal static Core.LayoutOptions ToCore(UI.TopoPlanOptions options)=> new(){Formats=options.AllowedFormats.Select(x=>new Core.PaperFormat(x.Name,x.WidthMm,x.HeightMm)).ToList(),Scale=options.ScaleDenominator,UnitsPerMeter=1000/options.MillimetersPerDrawingUnit,OverlapMm=options.OverlapMm,CorridorWidth=options.CorridorWidth,AllowRotation=options.AllowRotation,RestrictNorthRotation=options.RestrictNorthRotation,AllowMixedFormats=options.AllowMixedFormats,TitleBlockHeightMm=55,MaxSheets=1000}; internal static UI.SheetPreview ToPreview(Core.Sheet sheet)=>new(){Number=sheet.Number,Format=sheet.Format.Name,WidthMm=sheet.Format.WidthMm,HeightMm=sheet.Format.HeightMm,ViewWidthMm=sheet.Format.WidthMm-25,ViewHeightMm=sheet.Format.HeightMm-(sheet.Format.WidthMm<300?102:72),CenterX=sheet.Center.X,CenterY=sheet.Center.Y,RotationDegrees=sheet.AngleRadians*180/Math.PI};}
