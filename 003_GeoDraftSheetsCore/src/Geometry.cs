@@ -121,9 +121,9 @@ public static class Geometry
                 if (start < -epsilon) { return false; }
                 continue;
             }
-            var t = (-epsilon - start) / rate;
+            var t = -start / rate;
             if (rate > 0) { t0 = Math.Max(t0, t); } else { t1 = Math.Min(t1, t); }
-            if (t0 > t1) { return false; }
+            if (t0 > t1 + 1e-12) { return false; }
         }
         var from = p0;
         p0 = from + direction * t0;
