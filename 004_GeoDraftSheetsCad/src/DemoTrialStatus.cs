@@ -1,7 +1,7 @@
 namespace GeoDraftSheets.Cad
 {
     /// <summary>
-    /// No explicit values are given, so members number from 0 in declared order.
+    /// Members number from 0 in declared order; StateUnavailable is another name for StorageFailure.
     /// </summary>
-    internal enum DemoTrialStatus { Active, Expired, ClockRollback, InvalidState, StorageFailure, Busy }
+    internal enum DemoTrialStatus { Active, Expired, ClockRollback, InvalidState, StorageFailure, Busy, StateUnavailable = StorageFailure }
 }

@@ -723,7 +723,7 @@ internal static partial class DrawingWriter
                 MatchLabelPlacement numberedCaption = default!;
                 placement = MatchLabelLayout.TryPlaceNumberedCaption(
                     group.Select(m => m.segment).ToList(), viewportRegions, occupied, sheet.Format.WidthMm, sheet.Format.HeightMm,
-                    estimate.ActualWidth + .6, estimate.ActualHeight + .6, 2 * circleRadius + .2, ref numberedCaption);
+                    estimate.ActualWidth + .6, estimate.ActualHeight + .6, 2 * circleRadius + .2, out numberedCaption);
                 if (placement != null)
                 {
                     Leader(numberedCaption);

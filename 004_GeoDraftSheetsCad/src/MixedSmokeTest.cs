@@ -78,7 +78,7 @@ public sealed class MixedSmokeTest
                 }
                 tr.Commit();
             }
-            var routeOpts = Options("GD_MIX_", PlanningMode.RouteCorridor);
+            var routeOpts = Options("GD_MIX_", PlanningMode.Route);
             var route = new[] { new Point2(0, 0), new Point2(220, 0), new Point2(380, 80) };
             var plan = LayoutEngine.PlanLinear(route, PlannerBridge.ToCore(routeOpts));
             // Different national paper dimensions, not merely two size aliases.
@@ -89,7 +89,7 @@ public sealed class MixedSmokeTest
             AddGrid(doc.Database, plan, route);
             RunScenario(doc.Database, plan, routeOpts, scenarios, log);
 
-            var manualOpts = Options("GD_MAN_", PlanningMode.ManualFrames);
+            var manualOpts = Options("GD_MAN_", PlanningMode.Manual);
             // Start number 23 tests that page numbering is offset and not fixed at 1. The approval
             // stamp is on only here.
             manualOpts.IncludeApprovalStamp = true; manualOpts.StartPageNumber = 23;
@@ -112,7 +112,7 @@ public sealed class MixedSmokeTest
             AddGrid(doc.Database, manualPlan, null);
             RunScenario(doc.Database, manualPlan, manualOpts, scenarios, log);
 
-            var freeOpts = Options("GD_FREE_", PlanningMode.ManualFrames);
+            var freeOpts = Options("GD_FREE_", PlanningMode.Manual);
             // The sheets below sit at π, which puts the north arrow at 180°. The 45° limit check
             // would reject that if the restriction stayed on.
             freeOpts.RestrictNorthRotation = false;
@@ -127,7 +127,7 @@ public sealed class MixedSmokeTest
 
             // Forty A3 sheets 190 units apart are too many for one mini-index, so this scenario
             // demands fragments of at most ten numbers.
-            var farOpts = Options("GD_MANY_", PlanningMode.ManualFrames);
+            var farOpts = Options("GD_MANY_", PlanningMode.Manual);
             farOpts.AllowedFormats = new[] { new PaperFormatOption { Name = "A3", WidthMm = 420, HeightMm = 297 } };
             var farCore = PlannerBridge.ToCore(farOpts);
             var farPlan = LayoutEngine.BuildPlan(Enumerable.Range(0, 40).Select(i =>
@@ -135,7 +135,7 @@ public sealed class MixedSmokeTest
             AddGrid(doc.Database, farPlan, null);
             RunScenario(doc.Database, farPlan, farOpts, scenarios, log, true);
 
-            var longOpts = Options("GD_LONG_", PlanningMode.ManualFrames);
+            var longOpts = Options("GD_LONG_", PlanningMode.Manual);
             longOpts.AllowedFormats = new[] { new PaperFormatOption { Name = "A4×5", WidthMm = 1051, HeightMm = 297 } };
             var longCore = PlannerBridge.ToCore(longOpts);
             var longAngle = 35 * Math.PI / 180;
@@ -145,7 +145,7 @@ public sealed class MixedSmokeTest
             AddGrid(doc.Database, longPlan, null);
             RunScenario(doc.Database, longPlan, longOpts, scenarios, log);
 
-            var areaOpts = Options("GD_AREA_", PlanningMode.CoverArea);
+            var areaOpts = Options("GD_AREA_", PlanningMode.Area);
             areaOpts.AllowedFormats = new[] { new PaperFormatOption { Name = "A2", WidthMm = 594, HeightMm = 420 } };
             var areaCore = PlannerBridge.ToCore(areaOpts);
             var areaAngle = 30.5 * Math.PI / 180;
@@ -165,7 +165,7 @@ public sealed class MixedSmokeTest
             AddGrid(doc.Database, manyPlan, null);
             RunScenario(doc.Database, manyPlan, areaOpts, scenarios, log);
 
-            var mixOpts = Options("GD_AMIX_", PlanningMode.CoverArea);
+            var mixOpts = Options("GD_AMIX_", PlanningMode.Area);
             mixOpts.AllowRotation = false;
             mixOpts.AllowedFormats = new[] {
                 new PaperFormatOption { Name = "A4", WidthMm = 210, HeightMm = 297 },
@@ -180,7 +180,7 @@ public sealed class MixedSmokeTest
             AddGrid(doc.Database, mixTight, null);
             RunScenario(doc.Database, mixTight, mixOpts, scenarios, log);
 
-            var extMixOpts = Options("GD_AEXT_", PlanningMode.CoverArea);
+            var extMixOpts = Options("GD_AEXT_", PlanningMode.Area);
             // An L-shaped outline turned 30.5° must mix the default A3 and A4×3 formats.
             var extMix = LayoutEngine.PlanArea(new[] {
                 new Point2(0, 0), new Point2(480, 0), new Point2(480, 112.5), new Point2(175, 112.5), new Point2(175, 200), new Point2(0, 200) }
@@ -279,7 +279,7 @@ public sealed class MixedSmokeTest
 
     static void CheckLinkedUpdate(Database db)
     {
-        var options = Options("GD_UPDATE_", PlanningMode.ManualFrames); options.RestrictNorthRotation = false;
+        var options = Options("GD_UPDATE_", PlanningMode.Manual); options.RestrictNorthRotation = false;
         var core = PlannerBridge.ToCore(options); var format = core.Formats.First(f => f.Name == "A3");
         var first = LayoutEngine.CreateManualSheet(new Point2(8500, 7800), Math.PI, format, core);
         var second = LayoutEngine.CreateManualSheet(new Point2(8350, 7800), Math.PI, format, core);

@@ -68,7 +68,7 @@ internal static class PlotterDeployment
             {
                 // Rollback runs in reverse order, restoring the manifest first. It keeps going
                 // past failures so every committed change gets an attempt.
-                var failures = new List<string>(); foreach (var c in changes.Reverse()) { try { c.RollBack(); } catch (Exception rollback) { failures.Add(rollback.Message); } }
+                var failures = new List<string>(); foreach (var c in changes.AsEnumerable().Reverse()) { try { c.RollBack(); } catch (Exception rollback) { failures.Add(rollback.Message); } }
                 if (failures.Count > 0) throw new InvalidOperationException("Не удалось обновить профиль печати. Резервные файлы сохранены. " + string.Join(" ", failures), ex);
                 throw new InvalidOperationException("Не удалось установить профиль печати GeoDraft PDF; прежние файлы восстановлены. " + ex.Message, ex);
             }

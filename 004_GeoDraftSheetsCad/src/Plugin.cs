@@ -146,7 +146,7 @@ namespace GeoDraftSheets.Cad
                 ValidatePolyline(line, area);
                 if (!selections.TryGetValue(doc, out var documentSelections))
                     selections[doc] = documentSelections = new Dictionary<PlanningMode, ObjectId>();
-                documentSelections[area ? PlanningMode.Area : PlanningMode.Linear] = result.ObjectId;
+                documentSelections[area ? PlanningMode.Area : PlanningMode.Route] = result.ObjectId;
             }
             panel?.SetSelectionInfo(area ? "Замкнутая граница выбрана" : "Ось линейного объекта выбрана");
             panel?.SetStatus("Настройте формат и масштаб, затем рассчитайте раскладку.", false);

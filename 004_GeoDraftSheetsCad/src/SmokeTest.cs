@@ -174,7 +174,7 @@ namespace GeoDraftSheets.Cad
                     $"PASS\nLayouts={created}\nViewports={viewports}\nTitleBlocks={titles}\nScale=2 (metres, 1:500)\n");
                 doc.Editor.WriteMessage("\nGDSELFTEST PASS " + output);
             }
-            catch (Exception ex)
+            catch (System.Exception ex)
             {
                 File.WriteAllText(output + ".result.txt", "FAIL\n" + ex);
                 doc.Editor.WriteMessage("\nGDSELFTEST FAIL " + ex);

@@ -1,8 +1,10 @@
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using GeoDraftSheets.Core;
+using GeoDraftSheets.UI;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 
 namespace GeoDraftSheets.Cad
@@ -39,6 +41,46 @@ namespace GeoDraftSheets.Cad
             CellLabel(c.definition, c.tr, c.style, text, new Point3d(left + width / 2, top - height / 2, 0), width, height);
         private const double RevisionRowCenter = 32.5;
         private const double CellPaddingMm = 0.25;
+
+        /// <summary>
+        /// The GOST form 3 main inscription, 185 × 55 mm, as a block inserted at (x, y). Block
+        /// coordinates start at its bottom-left corner; the right and bottom edges lie on the frame.
+        /// A map sheet's title ends in its scale; the index passes its own title and no scale, and
+        /// only map sheet 1 shows the total number of sheets.
+        /// </summary>
+        internal static void Draw(Database db, BlockTableRecord paper, Transaction tr, ObjectId style, TitleBlockOptions options,
+            double x, double y, int sheet, int sheets, double? scale, string? title = null)
+        {
+            var c = new Context { definition = DrawingWriter.NewBlock(db, tr, FormPrefix), tr = tr, style = style, db = db, attributes = new List<AttributeDefinition>() };
+            Line(0, 0, 0, 55, true, ref c); Line(0, 55, 185, 55, true, ref c);
+            foreach (double lx in new double[] { 10, 30 }) Line(lx, 30, lx, 55, true, ref c);
+            foreach (double lx in new double[] { 20, 40, 55, 65 }) Line(lx, 0, lx, 55, true, ref c);
+            Line(0, 35, 65, 35, true, ref c); Line(0, 30, 185, 30, true, ref c);
+            Line(65, 45, 185, 45, true, ref c); Line(65, 15, 185, 15, true, ref c);
+            Line(135, 0, 135, 30, true, ref c); Line(150, 15, 150, 30, true, ref c); Line(165, 15, 165, 30, true, ref c);
+            Line(135, 25, 185, 25, false, ref c);
+            foreach (double ly in new double[] { 5, 10, 15, 20, 25, 40, 45, 50 }) Line(0, ly, 65, ly, false, ref c);
+            DrawRevisionHeadings(c.definition, tr, style, out string overflowingHeading);
+            if (overflowingHeading != null)
+                throw new InvalidOperationException("Текст графы «" + overflowingHeading + "» не помещается в основную надпись. Выберите другой шрифт.");
+            Label("Разраб.", 0, 30, 20, 5, ref c); Label("Пров.", 0, 25, 20, 5, ref c);
+            Label("Н.контр.", 0, 10, 20, 5, ref c); Label("Утв.", 0, 5, 20, 5, ref c);
+            Label("Стадия", 135, 30, 15, 5, ref c); Label("Лист", 150, 30, 15, 5, ref c); Label("Листов", 165, 30, 20, 5, ref c);
+            string number(double value) => value.ToString(CultureInfo.InvariantCulture);
+            AttributeField("DOCUMENT_CODE", options.DocumentCode, 65, 55, 120, 10, ref c);
+            AttributeField("PROJECT_NAME", options.ProjectName, 65, 45, 120, 15, ref c);
+            AttributeField("OBJECT_NAME", options.ObjectName, 65, 30, 70, 15, ref c);
+            AttributeField("STAGE", options.Stage, 135, 25, 15, 10, ref c);
+            AttributeField("SHEET", number(sheet), 150, 25, 15, 10, ref c);
+            AttributeField("SHEETS", sheet == 1 && scale != null ? number(sheets) : "", 165, 25, 20, 10, ref c);
+            AttributeField("DRAWING_TITLE", title ?? options.DrawingTitle + " М 1:" + number(scale ?? 0), 65, 15, 70, 15, ref c);
+            AttributeField("ORGANIZATION", options.Organization, 135, 15, 50, 15, ref c);
+            AttributeField("DESIGNED_BY", options.DesignedBy, 20, 30, 20, 5, ref c);
+            AttributeField("CHECKED_BY", options.CheckedBy, 20, 25, 20, 5, ref c);
+            AttributeField("APPROVED_BY", options.ApprovedBy, 20, 5, 20, 5, ref c);
+            AttributeField("DATE", options.Date, 55, 30, 10, 5, ref c);
+            DrawingWriter.Insert(paper, tr, c.definition, new Point3d(x, y, 0), 0, "GD_FRAME", c.attributes);
+        }
 
         internal static void AdditionalFields(BlockTableRecord paper, Transaction tr, ObjectId style, bool approval)
         {
