@@ -28,35 +28,34 @@ namespace GeoDraftSheets.Setup.Tests
 
         private static void Replace(string file, string from, string to) { File.WriteAllText(file, File.ReadAllText(file).Replace(from, to)); }
 
-        [Theory]
-        [InlineData(2024, "net48")]
-        [InlineData(2025, "net8.0-windows")]
-        [InlineData(2025, "net10.0-windows")]
-        [InlineData(2026, "net8.0-windows")]
-        [InlineData(2026, "net10.0-windows")]
-        [InlineData(2027, "net10.0-windows")]
-        public void EmbeddedPackageInstallsPerUserWithExactlyItsFiles(int year, string runtime)
+        [Fact]
+        public void EveryEmbeddedPackageInstallsPerUserWithExactlyItsFiles()
         {
-            byte[] package = Package(year, runtime);
-            string bundle = Install(package, year, runtime);
-            string plugins = Path.Combine(root, "Autodesk", "ApplicationPlugins");
-            Assert.Equal(Path.Combine(plugins, "GeoDraftSheets" + year + ".bundle"), bundle);
-            using (ZipArchive zip = new ZipArchive(new MemoryStream(package)))
+            var pairs = new[] { (2024, "net48"), (2025, "net8.0-windows"), (2025, "net10.0-windows"), (2026, "net8.0-windows"), (2026, "net10.0-windows"), (2027, "net10.0-windows") };
+            Assert.Equal(pairs.Length, typeof(InstallerEngine).Assembly.GetManifestResourceNames().Count(n => n.StartsWith("Packages.", StringComparison.Ordinal)));
+            foreach (var (year, runtime) in pairs)
             {
-                ZipArchiveEntry[] files = zip.Entries.Where(e => e.FullName != "checksums.json").ToArray();
-                Assert.Equal(11, files.Length);
-                Assert.Equal(files.Length, Directory.GetFiles(bundle, "*", SearchOption.AllDirectories).Length);
-                foreach (ZipArchiveEntry entry in files)
+                byte[] package = Package(year, runtime);
+                string bundle = Install(package, year, runtime);
+                string plugins = Path.Combine(root, "Autodesk", "ApplicationPlugins");
+                Assert.Equal(Path.Combine(plugins, "GeoDraftSheets" + year + ".bundle"), bundle);
+                using (ZipArchive zip = new ZipArchive(new MemoryStream(package)))
                 {
-                    using (Stream input = entry.Open()) using (MemoryStream expected = new MemoryStream())
+                    ZipArchiveEntry[] files = zip.Entries.Where(e => e.FullName != "checksums.json").ToArray();
+                    Assert.Equal(11, files.Length);
+                    Assert.Equal(files.Length, Directory.GetFiles(bundle, "*", SearchOption.AllDirectories).Length);
+                    foreach (ZipArchiveEntry entry in files)
                     {
-                        input.CopyTo(expected);
-                        Assert.Equal(expected.ToArray(), File.ReadAllBytes(Path.Combine(plugins, entry.FullName)));
+                        using (Stream input = entry.Open()) using (MemoryStream expected = new MemoryStream())
+                        {
+                            input.CopyTo(expected);
+                            Assert.Equal(expected.ToArray(), File.ReadAllBytes(Path.Combine(plugins, entry.FullName)));
+                        }
                     }
                 }
+                Assert.Equal(Program.Version, InstallerEngine.ReadInstalledVersion(bundle, year).ToString(3));
+                Assert.True(InstallerEngine.IsInstalledDemo(bundle));
             }
-            Assert.Equal(Program.Version, InstallerEngine.ReadInstalledVersion(bundle, year).ToString(3));
-            Assert.True(InstallerEngine.IsInstalledDemo(bundle));
         }
 
         [Fact]
