@@ -66,14 +66,14 @@ namespace GeoDraftSheets.Cad
             Label("Разраб.", 0, 30, 20, 5, ref c); Label("Пров.", 0, 25, 20, 5, ref c);
             Label("Н.контр.", 0, 10, 20, 5, ref c); Label("Утв.", 0, 5, 20, 5, ref c);
             Label("Стадия", 135, 30, 15, 5, ref c); Label("Лист", 150, 30, 15, 5, ref c); Label("Листов", 165, 30, 20, 5, ref c);
-            string number(double value) => value.ToString(CultureInfo.InvariantCulture);
+            string Number(double value) => value.ToString(CultureInfo.InvariantCulture);
             AttributeField("DOCUMENT_CODE", options.DocumentCode, 65, 55, 120, 10, ref c);
             AttributeField("PROJECT_NAME", options.ProjectName, 65, 45, 120, 15, ref c);
             AttributeField("OBJECT_NAME", options.ObjectName, 65, 30, 70, 15, ref c);
             AttributeField("STAGE", options.Stage, 135, 25, 15, 10, ref c);
-            AttributeField("SHEET", number(sheet), 150, 25, 15, 10, ref c);
-            AttributeField("SHEETS", sheet == 1 && scale != null ? number(sheets) : "", 165, 25, 20, 10, ref c);
-            AttributeField("DRAWING_TITLE", title ?? options.DrawingTitle + " М 1:" + number(scale ?? 0), 65, 15, 70, 15, ref c);
+            AttributeField("SHEET", Number(sheet), 150, 25, 15, 10, ref c);
+            AttributeField("SHEETS", sheet == 1 && scale != null ? Number(sheets) : "", 165, 25, 20, 10, ref c);
+            AttributeField("DRAWING_TITLE", title ?? options.DrawingTitle + " М 1:" + Number(scale ?? 0), 65, 15, 70, 15, ref c);
             AttributeField("ORGANIZATION", options.Organization, 135, 15, 50, 15, ref c);
             AttributeField("DESIGNED_BY", options.DesignedBy, 20, 30, 20, 5, ref c);
             AttributeField("CHECKED_BY", options.CheckedBy, 20, 25, 20, 5, ref c);
