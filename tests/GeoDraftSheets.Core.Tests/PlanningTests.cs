@@ -60,6 +60,12 @@ public class PlanningTests
             Assert.True(Geometry.Contains(plan.Sheets[0].Corners, route[0]));
         }
         Assert.Throws<ArgumentException>(() => LayoutEngine.PlanLinear(new[] { new Point2(0, 0) }, Options("A3")));
+        // A corridor too wide for a strip falls back to a grid, which keeps north within 45° too.
+        var wide = Options("A3"); wide.CorridorWidth = 400;
+        var steep = new[] { new Point2(0, 0), new Point2(500, 866) };
+        var grid = LayoutEngine.PlanLinear(steep, wide);
+        Assert.All(grid.Sheets, s => Assert.InRange(Math.Abs(s.AngleRadians), 0, Math.PI / 4 + 1e-9));
+        for (var t = 0.0; t <= 1; t += .05) Assert.True(Covered(grid, steep[0] + (steep[1] - steep[0]) * t));
     }
 
     [Fact]
