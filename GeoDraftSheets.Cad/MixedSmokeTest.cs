@@ -26,7 +26,7 @@ public sealed class MixedSmokeTest
 {
     static readonly CultureInfo Invariant = CultureInfo.InvariantCulture;
 
-    [CommandMethod("GDCLIPTEST", (CommandFlags)0)]
+    [CommandMethod("GDCLIPTEST", CommandFlags.Modal)]
     public void Run()
     {
         var doc = Application.DocumentManager.MdiActiveDocument;
@@ -55,7 +55,7 @@ public sealed class MixedSmokeTest
             ["utc"] = DateTime.UtcNow.ToString("o", Invariant), ["scenarios"] = scenarios
         };
         FileStream resultStream = null, jsonStream = null;
-        var drawingSaved = false;
+        var drawingModified = false;
         var log = new StringBuilder();
         try
         {
@@ -73,8 +73,8 @@ public sealed class MixedSmokeTest
                 {
                     // The layer starts out plottable, so the later non-plottable check proves that
                     // generation switched it off and did not just find it that way.
-                    var viewports = new LayerTableRecord { Name = "GD_VIEWPORT", IsPlottable = true };
-                    layers.Add(viewports); tr.AddNewlyCreatedDBObject(viewports, true);
+                    var viewportLayer = new LayerTableRecord { Name = "GD_VIEWPORT", IsPlottable = true };
+                    layers.Add(viewportLayer); tr.AddNewlyCreatedDBObject(viewportLayer, true);
                 }
                 tr.Commit();
             }
@@ -85,7 +85,7 @@ public sealed class MixedSmokeTest
             Require(plan.Sheets.Select(s => s.Format.Name).Distinct().Count() > 1, "Route fixture did not produce mixed formats.");
             // Set just before the first model-space change: from here on a failure saves the
             // partial drawing for inspection.
-            drawingSaved = true;
+            drawingModified = true;
             AddGrid(doc.Database, plan, route);
             RunScenario(doc.Database, plan, routeOpts, scenarios, log);
 
@@ -153,17 +153,17 @@ public sealed class MixedSmokeTest
             // apart, and rows are one map height less 10 mm apart, both converted to model units
             // and turned 30.5° about (6000, 6000).
             var rows = new[] { new[] { 1, 2 }, new[] { 0, 1, 2 }, new[] { 0, 1, 2 }, new[] { 0, 1, 2 }, new[] { 0, 1 } };
-            var manySheets = new List<Sheet>();
+            var areaSheets = new List<Sheet>();
             for (var row = 0; row < rows.Length; row++)
                 foreach (var column in rows[row])
                 {
                     var paper = new Point2(column * 559 * areaCore.ModelPerPaperMm,
                         (4 - row) * (LayoutEngine.MapHeightMm(areaCore.Formats[0], areaCore) - 10) * areaCore.ModelPerPaperMm);
-                    manySheets.Add(LayoutEngine.CreateManualSheet(new Point2(6000, 6000) + Geometry.Rotate(paper, areaAngle), areaAngle, areaCore.Formats[0], areaCore));
+                    areaSheets.Add(LayoutEngine.CreateManualSheet(new Point2(6000, 6000) + Geometry.Rotate(paper, areaAngle), areaAngle, areaCore.Formats[0], areaCore));
                 }
-            var manyPlan = LayoutEngine.BuildPlan(manySheets);
-            AddGrid(doc.Database, manyPlan, null);
-            RunScenario(doc.Database, manyPlan, areaOpts, scenarios, log);
+            var areaPlan = LayoutEngine.BuildPlan(areaSheets);
+            AddGrid(doc.Database, areaPlan, null);
+            RunScenario(doc.Database, areaPlan, areaOpts, scenarios, log);
 
             var mixOpts = Options("GD_AMIX_", PlanningMode.Area);
             mixOpts.AllowRotation = false;
@@ -200,7 +200,7 @@ public sealed class MixedSmokeTest
             summary["error"] = e.ToString(); log.Insert(0, "FAIL\n" + e + "\n");
             // A failed run saves only if model space was changed and no output exists yet, for
             // example when the normal save itself failed.
-            if (drawingSaved && !File.Exists(output))
+            if (drawingModified && !File.Exists(output))
                 // A failed run may already have created layouts; keep them for inspection.
                 try { SaveNewDrawing(doc.Database, output, summary); summary["failedDrawingSaved"] = true; }
                 catch (Exception saveError) { summary["saveError"] = saveError.ToString(); }
@@ -553,9 +553,9 @@ public sealed class MixedSmokeTest
                 var contentViewports = objects.OfType<Viewport>().Where(v => v.ObjectId != layoutViewports[0]).ToList();
                 Require(contentViewports.All(v => v.Layer == "GD_VIEWPORT"), "Unexpected automatic viewport remains on layout.");
                 var viewportReports = new List<object>();
-                var media = Obj("name", entry.Key, "overview", overview, "media", layout.CanonicalMediaName,
+                var layoutReport = Obj("name", entry.Key, "overview", overview, "media", layout.CanonicalMediaName,
                     "plotter", layout.PlotConfigurationName, "paperMm", new[] { layout.PlotPaperSize.X, layout.PlotPaperSize.Y }, "rotation", layout.PlotRotation.ToString(), "viewports", viewportReports);
-                layouts.Add(media);
+                layouts.Add(layoutReport);
                 var expectedContours = overview ? new List<List<Point2>>() : ViewportContours.Build(partition.VisibleRegions[sheet.Number]);
                 Require(contentViewports.Count == expectedContours.Count, "Viewport count differs from partition: " + entry.Key);
                 // Each matched contour is removed from this list, so two viewports cannot both
@@ -592,7 +592,7 @@ public sealed class MixedSmokeTest
                 // spaces or words are not taken as index numbers.
                 var labels = objects.OfType<MText>().Where(t => int.TryParse(t.Contents.Trim(), System.Globalization.NumberStyles.None, Invariant, out _)).ToList();
                 Require(labels.Count > 0 && labels.Count == circles.Count, "Each index number must have a circle: " + entry.Key);
-                var circleReports = new List<object>(); media["numbers"] = circleReports;
+                var circleReports = new List<object>(); layoutReport["numbers"] = circleReports;
                 var numbers = new List<int>();
                 // Index box in paper mm. The overview uses 25..395 × 70..275. Sheets narrower than
                 // 300 mm use 22..width-7 × 66..82. Wider ones use 22..width-195 × 14..48, e.g.
@@ -628,7 +628,7 @@ public sealed class MixedSmokeTest
                     Require(numbers.Count >= Math.Min(3, plan.Sheets.Count), "Mini-index omitted neighbouring sheets.");
                     Require(numbers.Count == plan.Sheets.Count || fragment, "Partial mini-index has no fragment notice.");
                 }
-                media["fragment"] = fragment;
+                layoutReport["fragment"] = fragment;
                 if (!overview)
                 {
                     var north = references.Single(b => b.Layer == "GD_NORTH");
@@ -656,8 +656,8 @@ public sealed class MixedSmokeTest
                         .Select(m => m.SheetA == sheet.Number ? m.SheetB : m.SheetA).Distinct().Count();
                     Require(matchLabels.Count == expectedNumbers, "Missing match-line label.");
                     var matchLines = objects.OfType<Line>().Where(l => l.Layer == "GD_TEXT").ToList();
-                    media["matchLeaders"] = matchLines.Select(l => Obj("start", new[] { l.StartPoint.X, l.StartPoint.Y }, "end", new[] { l.EndPoint.X, l.EndPoint.Y })).ToArray();
-                    media["matchLabels"] = matchLabels.Select(t => Obj("text", t.Contents, "angle", t.Rotation, "center", new[] { t.Location.X, t.Location.Y }, "width", t.ActualWidth, "height", t.ActualHeight)).ToArray();
+                    layoutReport["matchLeaders"] = matchLines.Select(l => Obj("start", new[] { l.StartPoint.X, l.StartPoint.Y }, "end", new[] { l.EndPoint.X, l.EndPoint.Y })).ToArray();
+                    layoutReport["matchLabels"] = matchLabels.Select(t => Obj("text", t.Contents, "angle", t.Rotation, "center", new[] { t.Location.X, t.Location.Y }, "width", t.ActualWidth, "height", t.ActualHeight)).ToArray();
                     foreach (var t in matchLabels)
                     {
                         int neighbour = int.Parse(t.Contents.Substring(t.Contents.LastIndexOf(' ') + 1), Invariant);
@@ -682,8 +682,8 @@ public sealed class MixedSmokeTest
             }
         }
         // The viewport total must equal the number of contours over every sheet's visible regions.
-        int all = partition.VisibleRegions.Values.Sum(v => ViewportContours.Build(v).Count);
-        Require(layoutsFound == created && allViewports == all, "Scenario viewport/layout totals disagree.");
+        int expectedViewports = partition.VisibleRegions.Values.Sum(v => ViewportContours.Build(v).Count);
+        Require(layoutsFound == created && allViewports == expectedViewports, "Scenario viewport/layout totals disagree.");
         Require(!requireFragment || fragmentCount > 0, "Large fixture did not exercise local mini-index fragments.");
         report["status"] = "PASS"; report["viewportCount"] = allViewports; report["fragmentCount"] = fragmentCount;
         summary.AppendLine(options.LayoutPrefix + " layouts=" + layoutsFound.ToString() + " viewports=" + allViewports.ToString() + " miniFragments=" + fragmentCount.ToString());

@@ -42,9 +42,9 @@ internal static class PlotterDeployment
         try
         {
             foreach (var v in new[] { pcPath, pmpPath, manifest }) AssertNoLinks(v);
-            var currentPc = ExistingHash(pcPath); var currentPmp = ExistingHash(pmpPath); var ownedText = ExistingHash(manifest);
+            var currentPc = ExistingHash(pcPath); var currentPmp = ExistingHash(pmpPath); var currentManifest = ExistingHash(manifest);
             // Without a manifest, existing files are treated as foreign and never overwritten.
-            if (ownedText is null) { if (currentPc is not null || currentPmp is not null) throw new InvalidOperationException("В каталогах печати уже существует GeoDraft PDF.pc3/PMP без подтверждённого файла владения. Файлы не перезаписаны."); }
+            if (currentManifest is null) { if (currentPc is not null || currentPmp is not null) throw new InvalidOperationException("В каталогах печати уже существует GeoDraft PDF.pc3/PMP без подтверждённого файла владения. Файлы не перезаписаны."); }
             else
             {
                 // The manifest is written with a trailing newline and no BOM, so ReadAllLines
@@ -60,7 +60,7 @@ internal static class PlotterDeployment
             }
             Directory.CreateDirectory(pcDir); Directory.CreateDirectory(pmpDir); AssertNoLinks(pcDir); AssertNoLinks(pmpDir);
             var ownership = new UTF8Encoding(false).GetBytes(ManifestHeader + "\n" + pcHash + "\n" + pmpHash + "\n");
-            var changes = new[] { new Change(pcPath, pcBytes, currentPc), new Change(pmpPath, pmpBytes, currentPmp), new Change(manifest, ownership, ownedText) };
+            var changes = new[] { new Change(pcPath, pcBytes, currentPc), new Change(pmpPath, pmpBytes, currentPmp), new Change(manifest, ownership, currentManifest) };
             // Every file is staged before any target is touched, so write failures happen while
             // the installed pair is still intact.
             try { foreach (var c in changes) c.Stage(); foreach (var c in changes) c.Commit(); }

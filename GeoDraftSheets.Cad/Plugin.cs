@@ -7,7 +7,7 @@ using Autodesk.AutoCAD.Windows;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using SheetApp = GeoDraftSheets.Core;
+using Core = GeoDraftSheets.Core;
 using GeoDraftSheets.UI;
 using AcadApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 
@@ -181,13 +181,13 @@ namespace GeoDraftSheets.Cad
             if (!line.Normal.IsEqualTo(Vector3d.ZAxis)) throw new InvalidOperationException("Полилиния должна лежать в плоскости XY с нормалью +Z.");
         }
 
-        private static SheetApp.LayoutPlan Calculate(Document doc, TopoPlanOptions options)
+        private static Core.LayoutPlan Calculate(Document doc, TopoPlanOptions options)
         {
-            SheetApp.LayoutOptions core = PlannerBridge.ToCore(options);
+            Core.LayoutOptions core = PlannerBridge.ToCore(options);
             // Manual mode reads the frames from the drawing and needs no stored selection.
             if (options.Mode == PlanningMode.Manual)
                 return PreparePlan(
-                    SheetApp.LayoutEngine.BuildPlan(DrawingWriter.ReadManualFrames(doc.Database, core), core.RestrictNorthRotation),
+                    Core.LayoutEngine.BuildPlan(DrawingWriter.ReadManualFrames(doc.Database, core), core.RestrictNorthRotation),
                     true, core.RestrictNorthRotation);
             if (!selections.TryGetValue(doc, out var documentSelections) ||
                 !documentSelections.TryGetValue(options.Mode, out ObjectId id) || !id.IsValid || id.IsErased)
@@ -202,8 +202,8 @@ namespace GeoDraftSheets.Cad
                 // ModelPerPaperMm of 500 gives a chord deviation limit of 50 model units.
                 var points = Sample(line, core.ModelPerPaperMm * 0.1);
                 return PreparePlan(options.Mode == PlanningMode.Area
-                    ? SheetApp.LayoutEngine.PlanArea(points, core)
-                    : SheetApp.LayoutEngine.PlanLinear(points, core),
+                    ? Core.LayoutEngine.PlanArea(points, core)
+                    : Core.LayoutEngine.PlanLinear(points, core),
                     false, core.RestrictNorthRotation);
             }
         }
@@ -213,9 +213,9 @@ namespace GeoDraftSheets.Cad
         /// placed them, so it stops with an error. Otherwise the covered sheets are dropped and the
         /// plan is rebuilt.
         /// </summary>
-        private static SheetApp.LayoutPlan PreparePlan(SheetApp.LayoutPlan plan, bool manual, bool restrictNorthRotation)
+        private static Core.LayoutPlan PreparePlan(Core.LayoutPlan plan, bool manual, bool restrictNorthRotation)
         {
-            SheetApp.SheetPartitionResult partition = SheetApp.SheetPartition.Build(plan.Sheets);
+            Core.SheetPartitionResult partition = Core.SheetPartition.Build(plan.Sheets);
             if (partition.EmptySheetNumbers.Count > 0)
             {
                 if (manual) throw new InvalidOperationException(
@@ -224,21 +224,21 @@ namespace GeoDraftSheets.Cad
                 // BuildPlan returns a fresh plan, so warnings are copied first and re-added
                 // afterwards.
                 List<string> warnings = plan.Warnings.ToList();
-                plan = SheetApp.LayoutEngine.BuildPlan(
+                plan = Core.LayoutEngine.BuildPlan(
                     plan.Sheets.Where(s => !partition.EmptySheetNumbers.Contains(s.Number)),
                     restrictNorthRotation);
                 plan.Warnings.AddRange(warnings);
                 // Match lines must come from the partition of the final sheet list, not the one
                 // that included the dropped sheets.
-                partition = SheetApp.SheetPartition.Build(plan.Sheets);
+                partition = Core.SheetPartition.Build(plan.Sheets);
             }
             plan.MatchLines = partition.MatchLines;
             return plan;
         }
 
-        private static List<SheetApp.Point2> Sample(Polyline polyline, double tolerance)
+        private static List<Core.Point2> Sample(Polyline polyline, double tolerance)
         {
-            List<SheetApp.Point2> points = new List<SheetApp.Point2>();
+            List<Core.Point2> points = new List<Core.Point2>();
             // A closed polyline has one segment per vertex, and the last one wraps to vertex 0
             // through the modulo below. An open polyline has one segment fewer.
             int stopIndex = polyline.Closed ? polyline.NumberOfVertices : polyline.NumberOfVertices - 1;
@@ -277,7 +277,7 @@ namespace GeoDraftSheets.Cad
                     // Each segment adds its start point and interior points but not its end point.
                     // That end is the next segment's start, or vertex 0 on a closed polyline.
                     Point3d p = polyline.GetPointAtParameter(i + (double)j / segments);
-                    points.Add(new SheetApp.Point2(p.X, p.Y));
+                    points.Add(new Core.Point2(p.X, p.Y));
                 }
             }
             // An open polyline's last vertex is never the start of a segment, so it is appended
@@ -285,7 +285,7 @@ namespace GeoDraftSheets.Cad
             if (!polyline.Closed)
             {
                 Point3d p = polyline.GetPoint3dAt(polyline.NumberOfVertices - 1);
-                points.Add(new SheetApp.Point2(p.X, p.Y));
+                points.Add(new Core.Point2(p.X, p.Y));
             }
             return points;
         }
@@ -301,13 +301,13 @@ namespace GeoDraftSheets.Cad
                     throw new InvalidOperationException(
                         "Для добавления новой рамки оставьте один формат на вкладке «Лист». " +
                         "Форматы уже размещённых рамок сохраняются.");
-                SheetApp.LayoutOptions core = PlannerBridge.ToCore(opts);
+                Core.LayoutOptions core = PlannerBridge.ToCore(opts);
                 PromptPointResult pr = doc.Editor.GetPoint("\nУкажите центр области будущего листа: ");
                 if (pr.Status != PromptStatus.OK) return;
                 // GetPoint returns UCS coordinates, and the layout works in WCS.
-                Point3d ucs = pr.Value.TransformBy(doc.Editor.CurrentUserCoordinateSystem);
-                var sheet = SheetApp.LayoutEngine.CreateManualSheet(
-                    new SheetApp.Point2(ucs.X, ucs.Y),
+                Point3d world = pr.Value.TransformBy(doc.Editor.CurrentUserCoordinateSystem);
+                var sheet = Core.LayoutEngine.CreateManualSheet(
+                    new Core.Point2(world.X, world.Y),
                     opts.FixedRotationDegrees * Math.PI / 180.0,
                     core.Formats.First(), core);
                 DrawingWriter.AddManualFrame(doc.Database, sheet);
@@ -334,7 +334,7 @@ namespace GeoDraftSheets.Cad
             Run(doc =>
             {
                 TopoPlanOptions opts = Options();
-                SheetApp.LayoutPlan plan = Calculate(doc, opts);
+                Core.LayoutPlan plan = Calculate(doc, opts);
                 if (plan.Sheets.Count == 0) throw new InvalidOperationException("Нет листов: добавьте рамки или проверьте границу.");
                 DrawingWriter.Preview(doc.Database, plan);
                 // The summary counts sheets per format name, for example "A3: 4; A1: 2".
@@ -352,7 +352,7 @@ namespace GeoDraftSheets.Cad
             Run(doc =>
             {
                 TopoPlanOptions opts = Options();
-                SheetApp.LayoutPlan plan = Calculate(doc, opts);
+                Core.LayoutPlan plan = Calculate(doc, opts);
                 if (plan.Sheets.Count == 0) throw new InvalidOperationException("Нет листов для создания.");
                 int created = DrawingWriter.Generate(doc.Database, plan, opts);
                 panel?.SetStatus($"Создано листов: {created}. Проверьте предпросмотр печати и заполнение штампа.", false);
@@ -376,12 +376,12 @@ namespace GeoDraftSheets.Cad
                 if (doc.Database.TileMode) throw new InvalidOperationException(
                     "Перейдите на плановый лист нужного комплекта.");
                 DrawingWriter.TryLinkLegacy(doc.Database, currentLayoutId);
-                SheetApp.Sheet current = DrawingWriter.EditableSheet(
+                Core.Sheet current = DrawingWriter.EditableSheet(
                     doc.Database, currentLayoutId, out bool aligned);
                 // When the palette is open, its north-rotation setting overrides the value read
                 // from the sheet.
                 if (palette?.Visible == true && panel != null) aligned = panel.RestrictNorthRotation;
-                SheetApp.Point2 centre = current.Center;
+                Core.Point2 centre = current.Center;
                 double angle = current.AngleRadians;
                 int updated;
                 string message;
@@ -390,10 +390,10 @@ namespace GeoDraftSheets.Cad
                     // The frame is shown as temporary vectors in colour 4. They are not database
                     // objects and disappear on regen.
                     doc.Database.TileMode = true;
-                    List<SheetApp.Point2> corners = current.Corners;
+                    List<Core.Point2> corners = current.Corners;
                     for (int i = 0; i < corners.Count; i++)
                     {
-                        SheetApp.Point2 a = corners[i], b = corners[(i + 1) % corners.Count];
+                        Core.Point2 a = corners[i], b = corners[(i + 1) % corners.Count];
                         doc.Editor.DrawVector(new Point3d(a.X, a.Y, 0), new Point3d(b.X, b.Y, 0), 4, false);
                     }
                     PromptPointOptions centreOptions = new PromptPointOptions(
@@ -408,7 +408,7 @@ namespace GeoDraftSheets.Cad
                     {
                         Point3d point = centreResult.Value
                             .TransformBy(doc.Editor.CurrentUserCoordinateSystem);
-                        centre = new SheetApp.Point2(point.X, point.Y);
+                        centre = new Core.Point2(point.X, point.Y);
                     }
                     else if (centreResult.Status != PromptStatus.None)
                     {

@@ -264,10 +264,10 @@ namespace GeoDraftSheets.Setup
                     // decompressed size against the same values.
                     total += entry.Length;
                     if (entry.Length > MaxFileBytes || total > 128L * 1024 * 1024) throw new InvalidDataException("Недопустимый размер пакета.");
-                    string top2 = name.Split('/')[0];
+                    string topFolder = name.Split('/')[0];
                     // Any other top-level .bundle folder, such as another AutoCAD year, rejects
                     // the archive.
-                    if (top2.EndsWith(".bundle", StringComparison.OrdinalIgnoreCase) && !top2.Equals(top, StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("ZIP содержит пакет другой версии AutoCAD.");
+                    if (topFolder.EndsWith(".bundle", StringComparison.OrdinalIgnoreCase) && !topFolder.Equals(top, StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("ZIP содержит пакет другой версии AutoCAD.");
                     // Entries outside the bundle folder skip the allow-list. Of those, only
                     // checksums.json is ever read.
                     if (name.StartsWith(top + "/", StringComparison.OrdinalIgnoreCase) || name.Equals(top, StringComparison.OrdinalIgnoreCase))
@@ -502,9 +502,9 @@ namespace GeoDraftSheets.Setup
         private static string Relative(string root, string file) { return file.Substring(Path.GetFullPath(root).TrimEnd('\\', '/').Length + 1).Replace('\\', '/'); }
         private static Version ParseVersion(string text)
         {
-            Version requested;
-            if (!Version.TryParse(text, out requested)) throw new InvalidDataException("Некорректная версия пакета.");
-            return new Version(requested.Major, requested.Minor, Math.Max(0, requested.Build), Math.Max(0, requested.Revision));
+            Version parsed;
+            if (!Version.TryParse(text, out parsed)) throw new InvalidDataException("Некорректная версия пакета.");
+            return new Version(parsed.Major, parsed.Minor, Math.Max(0, parsed.Build), Math.Max(0, parsed.Revision));
         }
 
         private static void ValidateVariant(int year, string runtime)

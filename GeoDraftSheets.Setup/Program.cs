@@ -71,10 +71,10 @@ namespace GeoDraftSheets.Setup {
    // One package per year, so every product in a year must share a runtime. All resources are
    // checked before the first install.
    foreach(var group in byYear){ if(group.Select(p=>p.Runtime).Distinct().Count()!=1) throw new InvalidOperationException("Для одного года AutoCAD нельзя одновременно установить пакеты разных сред .NET. Выберите один вариант."); if(!asm.GetManifestResourceNames().Contains(ResourceName(group.First()))) throw new InvalidDataException("В установщике отсутствует пакет для "+group.Key+"."); }
-   var installed=new List<string>(); string currentUser=Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),machine=Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
+   var installed=new List<string>(); string appDataRoot=Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),programFilesRoot=Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles);
    // Years install in order. A failure stops the remaining years but keeps the ones already done,
    // which are named in the error.
-   foreach(var group in byYear){ var first=group.First(); try{ log("Установка для: "+String.Join("; ",group.Select(p=>p.Name))+" ("+first.Runtime+")."); using(Stream z=asm.GetManifestResourceStream(ResourceName(first))) installed.Add(InstallerEngine.InstallScoped(z,first.Year,first.Runtime,Program.Version,currentUser,machine,Program.IsElevated,log)); } catch(Exception ex){ throw new InvalidOperationException((installed.Count==0?"":"Уже установлены пакеты: "+String.Join("; ",installed)+". Они сохранены. ")+"Установка для "+first.Year+" остановлена: "+ex.Message,ex); } }
+   foreach(var group in byYear){ var first=group.First(); try{ log("Установка для: "+String.Join("; ",group.Select(p=>p.Name))+" ("+first.Runtime+")."); using(Stream z=asm.GetManifestResourceStream(ResourceName(first))) installed.Add(InstallerEngine.InstallScoped(z,first.Year,first.Runtime,Program.Version,appDataRoot,programFilesRoot,Program.IsElevated,log)); } catch(Exception ex){ throw new InvalidOperationException((installed.Count==0?"":"Уже установлены пакеты: "+String.Join("; ",installed)+". Они сохранены. ")+"Установка для "+first.Year+" остановлена: "+ex.Message,ex); } }
    return installed;
   }
   /// <summary>

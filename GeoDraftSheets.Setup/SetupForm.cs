@@ -398,8 +398,7 @@ namespace GeoDraftSheets.Setup
             {
                 // Detection runs off the UI thread. products is replaced only on success; after an
                 // exception the old list and grid stay unchanged.
-                List<DetectedProduct> found = await Task.Run(() => ProductDetector.Detect());
-                products = found;
+                products = await Task.Run(() => ProductDetector.Detect());
                 FillProducts();
                 SetStatus(products.Count == 0 ? "Продукты не найдены. Укажите папку AutoCAD вручную." : "Найдено продуктов: " + products.Count + ". Проверьте выбранные строки.", false);
                 AppendLog("Поиск завершён. Найдено продуктов: " + products.Count + ".");
