@@ -221,7 +221,7 @@ internal static partial class DrawingWriter
                 lm.CurrentLayout = name;
                 activeDocument.Editor.SwitchToPaperSpace();
                 TraceLog.Write("Sheet." + sheet.Number + ".activated");
-                var created2 = new List<ObjectId>();
+                var viewportIds = new List<ObjectId>();
                 using (var tr = db.TransactionManager.StartTransaction())
                 {
                     var layout = (Layout)tr.GetObject(layoutId, OpenMode.ForWrite);
@@ -258,7 +258,7 @@ internal static partial class DrawingWriter
                         var vp = new Viewport();
                         vp.SetDatabaseDefaults(db);
                         Add(paper, tr, vp);
-                        created2.Add(vp.ObjectId);
+                        viewportIds.Add(vp.ObjectId);
                         vp.Layer = ViewportLayer;
                         // The viewport's left edge sits at x = 20 and its top edge 12 mm below the
                         // sheet top. ToPaper uses the same offsets, so clip contours and match
@@ -299,17 +299,17 @@ internal static partial class DrawingWriter
                 activeDocument.Editor.SwitchToPaperSpace();
                 using (var tr = db.TransactionManager.StartTransaction())
                 {
-                    foreach (ObjectId vid in created2)
+                    foreach (ObjectId vid in viewportIds)
                     {
-                        var vp2 = (Viewport)tr.GetObject(vid, OpenMode.ForWrite);
+                        var vp = (Viewport)tr.GetObject(vid, OpenMode.ForWrite);
                         TraceLog.Write("Sheet." + sheet.Number + ".viewport.GridOn.begin");
-                        vp2.GridOn = false;
+                        vp.GridOn = false;
                         TraceLog.Write("Sheet." + sheet.Number + ".viewport.GridOn.complete");
                         TraceLog.Write("Sheet." + sheet.Number + ".viewport.On.begin");
-                        vp2.On = true;
+                        vp.On = true;
                         TraceLog.Write("Sheet." + sheet.Number + ".viewport.On.complete");
                         TraceLog.Write("Sheet." + sheet.Number + ".viewport.Locked.begin");
-                        vp2.Locked = true;
+                        vp.Locked = true;
                     }
                     TraceLog.Write("Sheet." + sheet.Number + ".viewport.Locked.complete");
                     tr.Commit();
@@ -379,10 +379,10 @@ internal static partial class DrawingWriter
         var collection = layout.GetViewports();
         // With no viewports in the collection nothing is kept, and every viewport on the tab is
         // erased.
-        var generated = collection.Count == 0 ? ObjectId.Null : collection[0];
+        var keptViewport = collection.Count == 0 ? ObjectId.Null : collection[0];
         foreach (ObjectId id in paper)
         {
-            if (id == generated) continue;
+            if (id == keptViewport) continue;
             if (tr.GetObject(id, OpenMode.ForRead) is Viewport vp) { vp.UpgradeOpen(); vp.Erase(); }
         }
     }
@@ -455,11 +455,11 @@ internal static partial class DrawingWriter
         v.SetCanonicalMediaName(layout, media);
         v.SetPlotRotation(layout, rotation);
         // Margins are checked again after the rotation is applied.
-        var requiredMargins = layout.PlotPaperMargins;
-        if (Math.Abs(requiredMargins.MinPoint.X) > .01 ||
-            Math.Abs(requiredMargins.MinPoint.Y) > .01 ||
-            Math.Abs(requiredMargins.MaxPoint.X) > .01 ||
-            Math.Abs(requiredMargins.MaxPoint.Y) > .01)
+        var rotatedMargins = layout.PlotPaperMargins;
+        if (Math.Abs(rotatedMargins.MinPoint.X) > .01 ||
+            Math.Abs(rotatedMargins.MinPoint.Y) > .01 ||
+            Math.Abs(rotatedMargins.MaxPoint.X) > .01 ||
+            Math.Abs(rotatedMargins.MaxPoint.Y) > .01)
             throw new InvalidOperationException($"Формат {width} × {height} мм имеет непечатаемые поля. Проверьте комплект GeoDraft PDF.pc3/PMP.");
         // The layout plots at 1:1 from the origin, so one drawing unit in paper space is one
         // millimetre on the plot.
@@ -664,7 +664,7 @@ internal static partial class DrawingWriter
             .Where(m => m.SheetA == sheet.Number || m.SheetB == sheet.Number)
             .Select(m => (neighbour: m.SheetA == sheet.Number ? m.SheetB : m.SheetA,
                 segment: new MatchLabelSegment(ToPaper(m.Start, sheet, options), ToPaper(m.End, sheet, options))))
-            .Where(m => (m.segment.End - m.segment.Start).Length > .0002).ToList();
+            .Where(m => (m.segment.End - m.segment.Start).Length > MatchLabelLayout.MinimumSegmentLengthMm).ToList();
         static List<Point2> Box(double left, double bottom, double right, double top)
             => Geometry.Rectangle(new Point2((left + right) / 2, (bottom + top) / 2), right - left, top - bottom, 0);
         void Leader(MatchLabelPlacement labelPlacement)
@@ -793,13 +793,13 @@ internal static partial class DrawingWriter
             }
             return placed;
         }
-        var freeMapping = IndexTransform.Create(source,
+        var bestMapping = IndexTransform.Create(source,
             indexLeft, indexBottom, indexRight, indexTop, 1);
         // The scale with the current sheet and two others stays the reference. Further sheets, up
         // to six in all, are added only while the scale stays at or above 75% of it, e.g. 0.5
         // allows down to 0.375, and all numbers still fit.
-        double bestScale = freeMapping.Scale;
-        var bestPlacements = PlaceIndexNumbers(source, freeMapping);
+        double referenceScale = bestMapping.Scale;
+        var bestPlacements = PlaceIndexNumbers(source, bestMapping);
         if (bestPlacements == null) throw new InvalidOperationException("Не удалось разместить номера соседних листов на схеме без пересечений. Выберите более широкий формат.");
         foreach (var sheet in included.Skip(2))
         {
@@ -807,16 +807,15 @@ internal static partial class DrawingWriter
             var attempt = source.Concat(new[] { sheet }).ToList();
             var mapping = IndexTransform.Create(attempt,
                 indexLeft, indexBottom, indexRight, indexTop, 1);
-            if (mapping.Scale < bestScale * .75) break;
+            if (mapping.Scale < referenceScale * .75) break;
             var placements = PlaceIndexNumbers(attempt, mapping);
             if (placements == null) break;
-            source = attempt; freeMapping = mapping; bestPlacements = placements;
+            source = attempt; bestMapping = mapping; bestPlacements = placements;
         }
         // The current sheet is drawn last, so its 0.70 outline lies over the thin ones.
         foreach (var item in source.OrderBy(sheet => sheet.Number == current.Number ? 1 : 0))
         {
-            Point2 P(Point2 p) => freeMapping.Map(p);
-            var poly = Polygon(item.Corners.Select(P), FrameLayer);
+            var poly = Polygon(item.Corners.Select(bestMapping.Map), FrameLayer);
             poly.LineWeight = item.Number == current.Number ? LineWeight.LineWeight070 : LineWeight.LineWeight018;
             Add(paper, tr, poly);
         }
@@ -825,10 +824,8 @@ internal static partial class DrawingWriter
         foreach (var placement in bestPlacements)
             DrawIndexNumber(paper, tr, style, placement.Number, placement.Center, placement.Radius, placement.Number == current.Number);
         string subtitle = "Текущий " + current.Number + (source.Count < plan.Sheets.Count ? $" · фрагмент {source.Count} из {plan.Sheets.Count}" : " · все листы");
-        var title = new MText { Layer = TextLayer, TextStyleId = style, TextHeight = 3.5, Width = 0, Contents = "Схема расположения листов", Attachment = AttachmentPoint.MiddleCenter, Location = new Point3d((indexLeft + indexRight) / 2, titleY, 0) };
-        Add(paper, tr, title);
-        var text = new MText { Layer = TextLayer, TextStyleId = style, TextHeight = 2.5, Width = 0, Contents = subtitle, Attachment = AttachmentPoint.MiddleCenter, Location = new Point3d((indexLeft + indexRight) / 2, subtitleY, 0) };
-        Add(paper, tr, text);
+        Add(paper, tr, new MText { Layer = TextLayer, TextStyleId = style, TextHeight = 3.5, Width = 0, Contents = "Схема расположения листов", Attachment = AttachmentPoint.MiddleCenter, Location = new Point3d((indexLeft + indexRight) / 2, titleY, 0) });
+        Add(paper, tr, new MText { Layer = TextLayer, TextStyleId = style, TextHeight = 2.5, Width = 0, Contents = subtitle, Attachment = AttachmentPoint.MiddleCenter, Location = new Point3d((indexLeft + indexRight) / 2, subtitleY, 0) });
     }
     private static void DrawIndex(BlockTableRecord paper, Transaction tr,
         LayoutPlan plan, ObjectId style)
@@ -854,8 +851,7 @@ internal static partial class DrawingWriter
         }
         foreach (var item in plan.Sheets)
         {
-            var poly = Polygon(item.Corners.Select(mapping.Map), FrameLayer);
-            Add(paper, tr, poly);
+            Add(paper, tr, Polygon(item.Corners.Select(mapping.Map), FrameLayer));
         }
         foreach (var placement in placements.Where(l => l.HasLeader))
             Line(paper, tr, placement.Source.X, placement.Source.Y, placement.LeaderEnd.X, placement.LeaderEnd.Y, false);
@@ -1002,7 +998,7 @@ internal static partial class DrawingWriter
         var match = LegacyName.Match(layout.LayoutName);
         if (!match.Success) throw CannotLinkLegacy(layout.LayoutName);
         var dict = (DBDictionary)tr.GetObject(db.LayoutDictionaryId, OpenMode.ForRead);
-        var uncertain = new List<LegacyLayout>();
+        var tabs = new List<LegacyLayout>();
         foreach (DBDictionaryEntry entry in dict)
         {
             var candidate = (Layout)tr.GetObject(entry.Value, OpenMode.ForRead);
@@ -1012,34 +1008,34 @@ internal static partial class DrawingWriter
                 // The index word fails to parse, so page 0 marks the index tab for
                 // ReadLegacyLayout.
                 int.TryParse(other.Groups["page"].Value, NumberStyles.None, CultureInfo.InvariantCulture, out int page);
-                uncertain.Add(ReadLegacyLayout(candidate, tr, page));
+                tabs.Add(ReadLegacyLayout(candidate, tr, page));
             }
         }
-        var managed = uncertain.Where(i => i.Sheet != null).OrderBy(i => i.Number).ToList();
-        var titleOnly = uncertain.Where(i => i.Sheet == null).ToList();
+        var mapTabs = tabs.Where(i => i.Sheet != null).OrderBy(i => i.Number).ToList();
+        var indexTabs = tabs.Where(i => i.Sheet == null).ToList();
         // The set must have map sheets numbered 1..n without gaps, at most one index tab carrying
         // the last number, and a total equal to the count stored on sheet 1. All tabs must share
         // one style and stamp flag, and all map sheets one scale.
-        if (managed.Count == 0 || titleOnly.Count > 1 ||
-            !managed.Select(i => i.Number).SequenceEqual(Enumerable.Range(1, managed.Count)) ||
-            managed[0].Count != uncertain.Count || (titleOnly.Count == 1 && titleOnly[0].Number != uncertain.Count) ||
-            uncertain.Any(i => i.Style != managed[0].Style || i.Options.IncludeApprovalStamp != managed[0].Options.IncludeApprovalStamp) ||
-            managed.Any(i => !LegacyNear(i.Options.ScaleDenominator, managed[0].Options.ScaleDenominator, 1e-8) || !LegacyNear(i.Options.MillimetersPerDrawingUnit, managed[0].Options.MillimetersPerDrawingUnit, 1e-8)))
+        if (mapTabs.Count == 0 || indexTabs.Count > 1 ||
+            !mapTabs.Select(i => i.Number).SequenceEqual(Enumerable.Range(1, mapTabs.Count)) ||
+            mapTabs[0].Count != tabs.Count || (indexTabs.Count == 1 && indexTabs[0].Number != tabs.Count) ||
+            tabs.Any(i => i.Style != mapTabs[0].Style || i.Options.IncludeApprovalStamp != mapTabs[0].Options.IncludeApprovalStamp) ||
+            mapTabs.Any(i => !LegacyNear(i.Options.ScaleDenominator, mapTabs[0].Options.ScaleDenominator, 1e-8) || !LegacyNear(i.Options.MillimetersPerDrawingUnit, mapTabs[0].Options.MillimetersPerDrawingUnit, 1e-8)))
             throw CannotLinkLegacy(layout.LayoutName);
-        var first = managed[0];
-        var plan = new LayoutPlan { Sheets = managed.Select(i => i.Sheet!).ToList() };
+        var first = mapTabs[0];
+        var plan = new LayoutPlan { Sheets = mapTabs.Select(i => i.Sheet!).ToList() };
         var built = SheetPartition.Build(plan.Sheets);
         if (built.EmptySheetNumbers.Count != 0) throw CannotLinkLegacy(layout.LayoutName);
         plan.MatchLines = built.MatchLines;
-        foreach (var item in uncertain) ValidateLegacyGeometry(db, item, plan, built);
+        foreach (var item in tabs) ValidateLegacyGeometry(db, item, plan, built);
         string setId = Guid.NewGuid().ToString("N");
         // Links are written only after every tab has been validated, in one transaction.
-        foreach (var item in uncertain)
+        foreach (var item in tabs)
         {
             item.Layout.UpgradeOpen();
             // The index tab has no scale of its own, so sheet 1's options are stored for every
             // tab.
-            SaveLink(item.Layout, tr, setId, uncertain.Count, item.Sheet, first.Options, item.Style, item.Managed);
+            SaveLink(item.Layout, tr, setId, tabs.Count, item.Sheet, first.Options, item.Style, item.Managed);
         }
         tr.Commit();
         return true;
@@ -1131,31 +1127,30 @@ internal static partial class DrawingWriter
         // so parsing fails and linking stops.
         if (!double.TryParse(LegacyScale.Match(caption).Groups["scale"].Value, NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out double scale) || !(scale > 0) || double.IsInfinity(scale)) throw CannotLinkLegacy(name);
         var viewport = viewports[0];
-        double mmPerDrawingUnit = viewport.CustomScale;
+        double pagePerModel = viewport.CustomScale;
         // The viewport twist is minus the sheet angle, brought into [−π, π]. Only angles within
         // ±45° are accepted.
         double twist = -Math.IEEERemainder(viewport.TwistAngle, Math.PI * 2);
-        if (!(mmPerDrawingUnit > 0) || double.IsInfinity(mmPerDrawingUnit) || Math.Abs(twist) > Math.PI / 4 + 1e-8) throw CannotLinkLegacy(name);
+        if (!(pagePerModel > 0) || double.IsInfinity(pagePerModel) || Math.Abs(twist) > SheetOrientation.MaxDeviationRadians + 1e-8) throw CannotLinkLegacy(name);
         // The map width is the format width less 25 mm, e.g. 395 mm on A3.
-        double modelWidth = format.WidthMm - 25, modelHeight = GeoDraftSheets.Core.LayoutEngine.MapHeightMm(format, new LayoutOptions());
-        var paperInsertion = new Point2d(20 + modelWidth / 2, format.HeightMm - 12 - modelHeight / 2);
-        var sheet = new Sheet { Number = page, Center = new Point2(viewport.ViewTarget.X, viewport.ViewTarget.Y),
-            AngleRadians = twist, ModelHeight = modelHeight / mmPerDrawingUnit, ModelWidth = modelWidth / mmPerDrawingUnit, Format = format };
-        restored.Sheet = sheet;
+        double mapWidthMm = format.WidthMm - 25, mapHeightMm = GeoDraftSheets.Core.LayoutEngine.MapHeightMm(format, new LayoutOptions());
+        var paperInsertion = new Point2d(20 + mapWidthMm / 2, format.HeightMm - 12 - mapHeightMm / 2);
+        restored.Sheet = new Sheet { Number = page, Center = new Point2(viewport.ViewTarget.X, viewport.ViewTarget.Y),
+            AngleRadians = twist, ModelHeight = mapHeightMm / pagePerModel, ModelWidth = mapWidthMm / pagePerModel, Format = format };
         restored.Options.ScaleDenominator = scale;
         // CustomScale equals millimetres per drawing unit divided by the scale, so 1:500 with
         // CustomScale 2 gives 1000.
-        restored.Options.MillimetersPerDrawingUnit = scale * mmPerDrawingUnit;
+        restored.Options.MillimetersPerDrawingUnit = scale * pagePerModel;
         foreach (var item in viewports)
         {
             var clip = entities.OfType<Polyline>().SingleOrDefault(p => p.ObjectId == item.NonRectClipEntityId);
-            var viewCenter = new Point2d((item.CenterPoint.X - paperInsertion.X) / mmPerDrawingUnit, (item.CenterPoint.Y - paperInsertion.Y) / mmPerDrawingUnit);
+            var viewCenter = new Point2d((item.CenterPoint.X - paperInsertion.X) / pagePerModel, (item.CenterPoint.Y - paperInsertion.Y) / pagePerModel);
             // Each viewport must be locked and clipped by its own polyline on the viewport layer,
             // with the same target, twist and scale as the first one.
             if (!item.Locked || !item.NonRectClipOn || clip == null || clip.Layer != ViewportLayer || restored.Managed.Contains(clip.ObjectId) ||
                 !LegacyNear(item.ViewTarget.Z, 0) || (item.ViewDirection - Vector3d.ZAxis).Length > 1e-8 ||
-                item.ViewCenter.GetDistanceTo(viewCenter) * mmPerDrawingUnit > .005 || !LegacyPoint(item.ViewTarget, viewport.ViewTarget, 1e-8) ||
-                !LegacyAngle(item.TwistAngle, viewport.TwistAngle) || !LegacyNear(item.CustomScale, mmPerDrawingUnit, 1e-8))
+                item.ViewCenter.GetDistanceTo(viewCenter) * pagePerModel > .005 || !LegacyPoint(item.ViewTarget, viewport.ViewTarget, 1e-8) ||
+                !LegacyAngle(item.TwistAngle, viewport.TwistAngle) || !LegacyNear(item.CustomScale, pagePerModel, 1e-8))
                 throw CannotLinkLegacy(name);
             restored.Managed.Add(item.ObjectId);
             restored.Managed.Add(clip.ObjectId);

@@ -90,7 +90,7 @@ namespace GeoDraftSheets.Cad
             DrawingWriter.Line(paper, tr, 5, 90, 20, 90, false, "GD_FRAME"); DrawingWriter.Line(paper, tr, 5, 155, 20, 155, false, "GD_FRAME");
             // These lines cross only x 10 to 20, leaving the 5 to 10 column free for the rotated
             // heading.
-            foreach (double x in new double[] { 110, 130, 145 }) { DrawingWriter.Line(paper, tr, 10, x, 20, x, false, "GD_FRAME"); }
+            foreach (double y in new double[] { 110, 130, 145 }) { DrawingWriter.Line(paper, tr, 10, y, 20, y, false, "GD_FRAME"); }
             // Rotated 90°, the text reads upward from y 90.5 along the 65 mm strip and is fitted
             // into 64 × 4 mm.
             CellLabel(paper, tr, style, "Согласовано", new Point3d(7.5, 90.5, 0), 65, 5, Math.PI / 2, AttachmentPoint.MiddleLeft);
@@ -279,8 +279,8 @@ namespace GeoDraftSheets.Cad
             {
             mtext.TextStyleId = c.style; DrawingWriter.PaperAppearance(mtext, c.db);
             // Cells 15 mm or taller may wrap; shorter ones must fit on one line.
-            bool approvalField = height >= 15;
-            FitCellText(mtext, text, width, height, approvalField, tag);
+            bool allowWrap = height >= 15;
+            FitCellText(mtext, text, width, height, allowWrap, tag);
             // Keeps the attribute height equal to the height that fitting set on the MText.
             attribute.Height = mtext.TextHeight;
             mtext.Attachment = AttachmentPoint.MiddleCenter;
