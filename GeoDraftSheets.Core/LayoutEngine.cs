@@ -91,7 +91,7 @@ namespace GeoDraftSheets.Core
             }
             return result;
         }
-        private static LayoutPlan Search(List<List<Point2>> worldRegions, IReadOnlyList<Point2> edges, LayoutOptions o)
+        private static LayoutPlan Search(List<List<Point2>> worldRegions, IReadOnlyList<Point2> vertices, LayoutOptions o)
         {
             // All rotations pivot on this point, so sheet centres are rotated back by +angle about
             // it.
@@ -107,9 +107,9 @@ namespace GeoDraftSheets.Core
                 // area. Short spikes often introduce sub-degree grid families that
                 // are geometrically irrelevant but expensive to evaluate.
                 var directions = new List<Tuple<double, double>>();
-                for (int i = 1; i < edges.Count; i++)
+                for (int i = 1; i < vertices.Count; i++)
                 {
-                    var edge = edges[i] - edges[i - 1]; if (edge.Length <= 1e-8) continue;
+                    var edge = vertices[i] - vertices[i - 1]; if (edge.Length <= 1e-8) continue;
                     directions.Add(Tuple.Create(edge.Length, Math.Atan2(edge.Y, edge.X)));
                 }
                 // Only the 12 longest edges are tried. Directions within 1e-5 rad of one already

@@ -280,8 +280,8 @@ namespace GeoDraftSheets.Core
                 for (int u = 0; u < (int)bestU; u++)
                     for (int v = 0; v < (int)bestV; v++)
                     {
-                        Point2 callout = new Point2(bestX + w / 2 + u * (w - overlap), bestY + h / 2 + v * (h - overlap));
-                        result.Add(LayoutEngine.CreateManualSheet(origin + from + Geometry.Rotate(callout, best), best, format, o));
+                        Point2 localCenter = new Point2(bestX + w / 2 + u * (w - overlap), bestY + h / 2 + v * (h - overlap));
+                        result.Add(LayoutEngine.CreateManualSheet(origin + from + Geometry.Rotate(localCenter, best), best, format, o));
                     }
             }
             return result;

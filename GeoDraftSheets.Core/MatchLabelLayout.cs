@@ -28,9 +28,9 @@ namespace GeoDraftSheets.Core
                     // in (-π/2, π/2]. The caption is never upside down.
                     var dir = (seg.B - seg.A) * (1 / seg.Length); var normal = new Point2(-dir.Y, dir.X); double angle = Math.Atan2(dir.Y, dir.X);
                     var stations = Stations(seg.Length, textWidth);
-                    // Gaps form the outer loop, so every station at the closest offset is tried
+                    // Offsets form the outer loop, so every station at the closest offset is tried
                     // before moving farther out.
-                    foreach (double gap in new[] { 0.0, 1, 2, 3, 5 }) foreach (double along in stations)
+                    foreach (double offset in new[] { 0.0, 1, 2, 3, 5 }) foreach (double along in stations)
                     {
                         // At most 4096 anchors in total. Beyond that, the exact search takes over.
                         if (++visited > 4096) throw new SearchLimit();
@@ -40,11 +40,11 @@ namespace GeoDraftSheets.Core
                         // a boundary of the map. Neither can take the caption.
                         if (plusVisible == minusVisible) continue;
                         var outward = normal * (plusVisible ? -1 : 1);
-                        // The near edge of the text sits 1 + gap from the boundary. For example,
-                        // textHeight 4 and gap 2 give a centre 5 away and an edge 3 away.
-                        var center = anchor + outward * (textHeight / 2 + 1 + gap);
+                        // The near edge of the text sits Gap + offset from the boundary. For example,
+                        // textHeight 4 and offset 2 give a centre 5 away and an edge 3 away.
+                        var center = anchor + outward * (textHeight / 2 + Gap + offset);
                         var rectangle = Geometry.Rectangle(center, textWidth, textHeight, angle);
-                        if (rectangle.Any(p => p.X < .5 - 1E-8 || p.X > paperWidth - .5 + AreaTolerance || p.Y < .5 - 1E-8 || p.Y > paperHeight - .5 + AreaTolerance)) continue;
+                        if (rectangle.Any(p => p.X < PaperMargin - AreaTolerance || p.X > paperWidth - PaperMargin + AreaTolerance || p.Y < PaperMargin - AreaTolerance || p.Y > paperHeight - PaperMargin + AreaTolerance)) continue;
                         if (IntersectsAny(rectangle, visibleRegions, budget)) continue;
                         if (IntersectsAny(rectangle, obstacles, budget)) continue;
                         return new MatchLabelPlacement { Center = center, AngleRadians = angle, Corners = rectangle, SourceSegment = seg.Source };
@@ -90,7 +90,7 @@ namespace GeoDraftSheets.Core
                 // horizontal tangent, dx = textWidth/2 and dy = textHeight/2.
                 double dx = (Math.Abs(tangent.X) * textWidth + Math.Abs(outward.X) * textHeight) / 2;
                 double dy = (Math.Abs(tangent.Y) * textWidth + Math.Abs(outward.Y) * textHeight) / 2;
-                double minX = .5 + dx, maxX = width - .5 - dx, minY = .5 + dy, maxY = height - .5 - dy;
+                double minX = PaperMargin + dx, maxX = width - PaperMargin - dx, minY = PaperMargin + dy, maxY = height - PaperMargin - dy;
                 if (maxX <= minX || maxY <= minY) continue;
                 var feasible = new List<Point2> { Local(new Point2(minX, minY)), Local(new Point2(maxX, minY)), Local(new Point2(maxX, maxY)), Local(new Point2(minX, maxY)) };
                 // Local is a reflection when outward is the opposite of the rotated tangent, which
@@ -104,7 +104,7 @@ namespace GeoDraftSheets.Core
                     feasible = HalfPlane(feasible, p => p.X - Probe, budget);
                     feasible = HalfPlane(feasible, p => seg.Length - Probe - p.X, budget);
                 }
-                if (!allowLeader) feasible = HalfPlane(feasible, p => p.Y - textHeight / 2 - 1, budget);
+                if (!allowLeader) feasible = HalfPlane(feasible, p => p.Y - textHeight / 2 - Gap, budget);
                 if (feasible.Count < 3) continue;
                 var freeCells = new List<List<Point2>> { feasible };
                 foreach (var obstacle in regions.Concat(obstacles))
@@ -154,7 +154,7 @@ namespace GeoDraftSheets.Core
                 foreach (var cell in freeCells)
                 {
                     var center = new Point2(cell.Average(p => p.X), cell.Average(p => p.Y));
-                    var attachment = new Point2(seg.Length / 2, textHeight / 2 + 1);
+                    var attachment = new Point2(seg.Length / 2, textHeight / 2 + Gap);
                     for (int i = 0; i < cell.Count; i++)
                     {
                         var p = cell[i]; var edge = cell[(i + 1) % cell.Count] - p; double lengthSquared = Geometry.Dot(edge, edge);
@@ -167,13 +167,13 @@ namespace GeoDraftSheets.Core
                 }
                 // Numbered captions go nearest to the ideal spot. Other captions go closest to the
                 // boundary first, then nearest the segment middle.
-                foreach (var world in numberedCaption ? candidates.OrderBy(p => (p - new Point2(seg.Length / 2, textHeight / 2 + 1)).Length) : candidates.OrderBy(p => p.Y).ThenBy(p => Math.Abs(p.X - seg.Length / 2)))
+                foreach (var localCandidate in numberedCaption ? candidates.OrderBy(p => (p - new Point2(seg.Length / 2, textHeight / 2 + Gap)).Length) : candidates.OrderBy(p => p.Y).ThenBy(p => Math.Abs(p.X - seg.Length / 2)))
                 {
-                    var center = World(world);
+                    var center = World(localCandidate);
                     var rect = Geometry.Rectangle(center, textWidth, textHeight, angle);
                     // Cells only propose positions. Each candidate is rechecked against the real
                     // paper bounds and the actual polygons.
-                    if (rect.Any(p => p.X < .5 - 1E-8 || p.X > width - .5 + AreaTolerance || p.Y < .5 - 1E-8 || p.Y > height - .5 + AreaTolerance)) continue;
+                    if (rect.Any(p => p.X < PaperMargin - AreaTolerance || p.X > width - PaperMargin + AreaTolerance || p.Y < PaperMargin - AreaTolerance || p.Y > height - PaperMargin + AreaTolerance)) continue;
                     if (IntersectsAny(rect, regions, budget) || IntersectsAny(rect, obstacles, budget)) continue;
                     var placement = new MatchLabelPlacement { Center = center, AngleRadians = angle, Corners = rect, SourceSegment = seg.Source };
                     if (!allowLeader) return placement;
@@ -185,7 +185,7 @@ namespace GeoDraftSheets.Core
                         if ((preferLocal && !bestPreferred) || (preferLocal == bestPreferred && distance < bestLeader)) { best = placement; bestLeader = distance; bestPreferred = preferLocal; }
                         continue;
                     }
-                    var leader = FindLeader(seg, segments, tangent, outward, world, textWidth, textHeight, width, height, regions, obstacles, budget);
+                    var leader = FindLeader(seg, segments, tangent, outward, localCandidate, textWidth, textHeight, width, height, regions, obstacles, budget);
                     if (leader == null) continue;
                     var leaderMetric = Enumerable.Range(1, leader.Points.Count - 1).Sum(i => (leader.Points[i] - leader.Points[i - 1]).Length);
                     // Only a strictly shorter leader replaces the current best, so ties keep the
@@ -210,35 +210,34 @@ namespace GeoDraftSheets.Core
             LeaderRoute best = null; double bestLength = double.PositiveInfinity; const double lineClearance = .2;
             foreach (var attachment in attachments) {
                 double Clamp(double value) { return Math.Max(Probe, Math.Min(attachment.Length - Probe, value)); }
-                var atangent = (attachment.B - attachment.A) * (1/attachment.Length); var anormal = new Point2(-atangent.Y, atangent.Y == 0 ? atangent.X : atangent.X);
+                var attachmentTangent = (attachment.B - attachment.A) * (1/attachment.Length); var attachmentNormal = new Point2(-attachmentTangent.Y, attachmentTangent.X);
                 Point2 ToLocal(Point2 p) { var value = p - segment.A; return new Point2(Geometry.Dot(value, tangent), Geometry.Dot(value, outward)); }
                 Point2 ToWorld(Point2 p) { return segment.A + tangent * p.X + outward * p.Y; }
-                double focus = Geometry.Dot(ToWorld(center) - attachment.A, atangent);
+                double focus = Geometry.Dot(ToWorld(center) - attachment.A, attachmentTangent);
                 // Distinct drops repeated stations, for example when the clamps coincide on a
                 // short attachment.
                 foreach (var station in new[] { Clamp(focus), attachment.Length/2, Clamp(focus - textWidth/2), Clamp(focus + textWidth/2), Probe, attachment.Length - Probe }.Distinct()) {
-                    var hit = attachment.A + atangent * station;
-                    var normalHit = ToLocal(hit);
-                    bool plusVisible = InsideAny(hit + anormal * Probe, regions, budget), minusVisible = InsideAny(hit - anormal * Probe, regions, budget);
+                    var hit = attachment.A + attachmentTangent * station;
+                    var localHit = ToLocal(hit);
+                    bool plusVisible = InsideAny(hit + attachmentNormal * Probe, regions, budget), minusVisible = InsideAny(hit - attachmentNormal * Probe, regions, budget);
                     if (plusVisible == minusVisible) continue;
                     // A stub 0.3 off the hit, on the side away from the visible region, lets
                     // routes leave the boundary before turning.
-                    var local = ToLocal(hit + anormal * (plusVisible ? -.3 : .3));
+                    var local = ToLocal(hit + attachmentNormal * (plusVisible ? -.3 : .3));
                     // This is the nearest point of the text rectangle to the hit. The clamp works
                     // because the rectangle is axis-aligned in this frame.
-                    var attach = new Point2(Math.Max(center.X - textWidth/2, Math.Min(center.X + textWidth/2, normalHit.X)), Math.Max(center.Y - textHeight/2, Math.Min(center.Y + textHeight/2, normalHit.Y)));
-                    if ((attach - normalHit).Length < 1e-6) continue;
-                    var shapes = new[] { new List<Point2> { normalHit, attach }, new List<Point2> { normalHit, new Point2(normalHit.X, attach.Y), attach }, new List<Point2> { normalHit, new Point2(attach.X, normalHit.Y), attach }, new List<Point2> { normalHit, local, new Point2(local.X, attach.Y), attach }, new List<Point2> { normalHit, local, new Point2(attach.X, local.Y), attach } };
+                    var attach = new Point2(Math.Max(center.X - textWidth/2, Math.Min(center.X + textWidth/2, localHit.X)), Math.Max(center.Y - textHeight/2, Math.Min(center.Y + textHeight/2, localHit.Y)));
+                    if ((attach - localHit).Length < 1e-6) continue;
+                    var shapes = new[] { new List<Point2> { localHit, attach }, new List<Point2> { localHit, new Point2(localHit.X, attach.Y), attach }, new List<Point2> { localHit, new Point2(attach.X, localHit.Y), attach }, new List<Point2> { localHit, local, new Point2(local.X, attach.Y), attach }, new List<Point2> { localHit, local, new Point2(attach.X, local.Y), attach } };
                     foreach (var shape in shapes) {
                         // Consecutive coincident points are dropped so the route has no zero-length parts.
-                        var routeLocals = new List<Point2>();
-                        foreach (var route in shape.Select(ToWorld)) {
-                            if (routeLocals.Count != 0 && (route - routeLocals[routeLocals.Count - 1]).Length <= AreaTolerance) continue;
-                            routeLocals.Add(route);
+                        var points = new List<Point2>();
+                        foreach (var point in shape.Select(ToWorld)) {
+                            if (points.Count != 0 && (point - points[points.Count - 1]).Length <= AreaTolerance) continue;
+                            points.Add(point);
                         }
-                        if (routeLocals.Count < 2) continue;
-                        var points = routeLocals;
-                        if (points.Any(p => p.X < .5 || p.X > paperWidth - .5 || p.Y < .5 || p.Y > paperHeight - .5)) continue;
+                        if (points.Count < 2) continue;
+                        if (points.Any(p => p.X < PaperMargin || p.X > paperWidth - PaperMargin || p.Y < PaperMargin || p.Y > paperHeight - PaperMargin)) continue;
                         double length = 0; bool ok = true;
                         for (int i = 1; i < points.Count && ok; i++) { length += (points[i]-points[i-1]).Length; if (SegmentInsideAny(points[i-1], points[i], regions, 0, budget) || SegmentInsideAny(points[i-1], points[i], obstacles, lineClearance, budget)) ok = false; }
                         // A leader must be at least 1 long. The shortest over all attachments and
@@ -255,12 +254,12 @@ namespace GeoDraftSheets.Core
             {
                 // Normalised to counterclockwise so that a positive cross product means the
                 // interior side. The polygon must be convex for this test.
-                budget.Visit(raw.Count); var counter = Geometry.SignedArea(raw) >= 0 ? raw : raw.AsEnumerable().Reverse().ToList();
+                budget.Visit(raw.Count); var counterClockwise = Geometry.SignedArea(raw) >= 0 ? raw : raw.AsEnumerable().Reverse().ToList();
                 double entry = 0, exit = 1; bool rejected = false;
                 // Cyrus–Beck clip against the polygon grown by clearance. a and b are the signed
                 // distances of the ends inside each edge. If both are negative, the segment lies
                 // wholly outside that edge. Contact within AreaTolerance is not counted as inside.
-                for (int i=0;i<counter.Count;i++){var q=counter[i]; var edge=counter[(i+1)%counter.Count]-q; double length=edge.Length; if(length<1e-10)continue; var a=Geometry.Cross(edge,start-q)/length+clearance-AreaTolerance; var b=Geometry.Cross(edge,end-q)/length+clearance-AreaTolerance; if(a<0 && b<0){rejected=true;break;} if((a<0)!=(b<0)){double t=a/(a-b); if(a<0)entry=Math.Max(entry,t); else exit=Math.Min(exit,t);} if(entry>=exit-1e-10){rejected=true;break;}}
+                for (int i=0;i<counterClockwise.Count;i++){var q=counterClockwise[i]; var edge=counterClockwise[(i+1)%counterClockwise.Count]-q; double length=edge.Length; if(length<1e-10)continue; var a=Geometry.Cross(edge,start-q)/length+clearance-AreaTolerance; var b=Geometry.Cross(edge,end-q)/length+clearance-AreaTolerance; if(a<0 && b<0){rejected=true;break;} if((a<0)!=(b<0)){double t=a/(a-b); if(a<0)entry=Math.Max(entry,t); else exit=Math.Min(exit,t);} if(entry>=exit-1e-10){rejected=true;break;}}
                 if(!rejected && exit>entry+1e-10)return true;
             }
             return false;

@@ -172,7 +172,7 @@ namespace GeoDraftSheets.Core
             List<PaperFormat> formats,
             LayoutOptions o)
         {
-            double L(PaperFormat f) => LayoutEngine.MapHeightMm(f, o);
+            double MapHeight(PaperFormat f) => LayoutEngine.MapHeightMm(f, o);
             var result = new List<Sheet>();
             foreach (var sheet in source)
             {
@@ -194,7 +194,7 @@ namespace GeoDraftSheets.Core
                 var replacement = formats.FirstOrDefault(f => Cost(f)
                     < Cost(sheet.Format) - Tolerance
                     && f.WidthMm - 25 + Tolerance >= maxX - minX
-                    && L(f) + Tolerance >= maxY - minY);
+                    && MapHeight(f) + Tolerance >= maxY - minY);
                 if (replacement == null) { result.Add(sheet); continue; }
                 // Centred on the clipped part's bounding box, then converted back to model units
                 // and the world frame.
@@ -302,15 +302,15 @@ namespace GeoDraftSheets.Core
                         // step is not pushed one step higher. The key also holds layersLeft and
                         // the eligible format indices, because both change what CoverInterval
                         // returns.
-                        string format = rawLength.ToString("R",
+                        string cacheKey = rawLength.ToString("R",
                             CultureInfo.InvariantCulture) + "/" + layersLeft
                             + "/" + string.Join(",", eligible.Select(
                                 f => formats.IndexOf(f)));
-                        if (!rowCache.TryGetValue(format, out var rows))
+                        if (!rowCache.TryGetValue(cacheKey, out var rows))
                         {
                             rows = CoverInterval(rawLength, eligible, o, columns,
                                 layersLeft);
-                            rowCache.Add(format, rows);
+                            rowCache.Add(cacheKey, rows);
                         }
                         foreach (var row in rows)
                         {

@@ -43,14 +43,14 @@ public static class RectanglePlacement
                 var anchor = polygon[i];
                 var edge = polygon[(i + 1) % polygon.Count] - anchor;
                 if (edge.Length < 1e-12) { continue; }
-                var inward = edge * (1 / edge.Length);
+                var direction = edge * (1 / edge.Length);
                 // Half-extent of the rotated symbol across this edge. With zero angle and a
                 // horizontal edge it equals height / 2.
-                var support = Math.Abs(Geometry.Cross(inward, xAxis)) * width / 2
-                    + Math.Abs(Geometry.Cross(inward, yAxis)) * height / 2;
+                var support = Math.Abs(Geometry.Cross(direction, xAxis)) * width / 2
+                    + Math.Abs(Geometry.Cross(direction, yAxis)) * height / 2;
                 // Keeps only centres at least support inside this edge. After all edges the region
                 // holds the admissible centres, exactly so for convex regions.
-                region = Clip(region, p => Geometry.Cross(inward, p - anchor) - support);
+                region = Clip(region, p => Geometry.Cross(direction, p - anchor) - support);
             }
             // Only vertices of the shrunk region are tried, topmost first, then leftmost. Each one
             // is rechecked against the unshrunk polygon.

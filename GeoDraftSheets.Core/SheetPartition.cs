@@ -51,10 +51,10 @@ public static class SheetPartition
         // across all polygons, avoiding large absolute coordinates in the Sutherland–Hodgman clips.
         var origin = source[0].Center;
         var centers = source.Select(s => s.Center - origin).ToList();
-        var sources = source.Select((s, i) => Geometry.Rectangle(centers[i], s.ModelWidth, s.ModelHeight, s.AngleRadians)).ToList();
+        var frames = source.Select((s, i) => Geometry.Rectangle(centers[i], s.ModelWidth, s.ModelHeight, s.AngleRadians)).ToList();
         // A positive signed area means counter-clockwise corners. Subtract relies on this to treat
         // the left of each cutter edge as inside.
-        if (sources.Any(r => r.Any(p => !Geometry.Finite(p.X) || !Geometry.Finite(p.Y))
+        if (frames.Any(r => r.Any(p => !Geometry.Finite(p.X) || !Geometry.Finite(p.Y))
             || !Geometry.Finite(Geometry.SignedArea(r)) || Geometry.SignedArea(r) <= 0))
         {
             throw new ArgumentException("Координаты и размеры рамок выходят за пределы точности геометрического расчёта.");
@@ -73,11 +73,11 @@ public static class SheetPartition
         {
             // Pieces stay convex because they start as a rectangle and are only ever cut by
             // half-planes.
-            var visible = new List<List<Point2>> { sources[i] };
+            var visible = new List<List<Point2>> { frames[i] };
             for (var j = 0; j < source.Count && visible.Count > 0; j++)
             {
-                work.Tick(sources[i].Count + sources[j].Count);
-                if (i == j || !BoundsOverlap(sources[i], sources[j], work.Epsilon)) { continue; }
+                work.Tick(frames[i].Count + frames[j].Count);
+                if (i == j || !BoundsOverlap(frames[i], frames[j], work.Epsilon)) { continue; }
                 work.Tick();
                 var lineDirection = centers[j] - centers[i];
                 List<Point2> competitor;
@@ -86,7 +86,7 @@ public static class SheetPartition
                 if (lineDirection.X == 0 && lineDirection.Y == 0)
                 {
                     if (source[j].Number > source[i].Number) { continue; }
-                    competitor = sources[j];
+                    competitor = frames[j];
                 }
                 else
                 {
@@ -94,7 +94,7 @@ public static class SheetPartition
                     // bisector of the two centres, so the overlap goes to the nearer centre.
                     var midpoint = centers[i] + lineDirection * 0.5;
                     var normal = lineDirection * (1 / lineDirection.Length);
-                    competitor = Clip(sources[j], p => Geometry.Dot(p - midpoint, normal), work);
+                    competitor = Clip(frames[j], p => Geometry.Dot(p - midpoint, normal), work);
                 }
                 if (competitor.Count < 3) { continue; }
 
@@ -127,8 +127,8 @@ public static class SheetPartition
         {
             for (var j = i + 1; j < source.Count; j++)
             {
-                work.Tick(sources[i].Count + sources[j].Count);
-                if (!BoundsOverlap(sources[i], sources[j], work.Epsilon)) { continue; }
+                work.Tick(frames[i].Count + frames[j].Count);
+                if (!BoundsOverlap(frames[i], frames[j], work.Epsilon)) { continue; }
                 var candidates = new List<Segment>();
                 foreach (var a in pieces[i])
                 {

@@ -260,26 +260,26 @@ namespace GeoDraftSheets.Core
                                                  .GroupBy(find)
                                                  .OrderBy(g => g.Key))
             {
-                var used = boundary
+                var componentEdges = boundary
                     .Where(p => find(p.Value) == component.Key)
                     .Select(p => p.Key)
                     .ToList();
-                var byStart = used.GroupBy(e => e.A)
+                var byStart = componentEdges.GroupBy(e => e.A)
                                   .ToDictionary(g => g.Key,
                                                 g => g.ToList());
                 // A merged outline is one simple ring.  If two retained
                 // unmatched edges share a start or an end, the boundary
                 // cannot be walked unambiguously.
-                bool deterministic = used.Count >= 3
+                bool deterministic = componentEdges.Count >= 3
                     && byStart.Values.All(g => g.Count == 1)
-                    && used.GroupBy(e => e.B).All(g => g.Count() == 1);
+                    && componentEdges.GroupBy(e => e.B).All(g => g.Count() == 1);
                 var raw = new List<List<Point2>>();
                 if (deterministic)
                 {
-                    var visited = new HashSet<Edge>(used);
-                    foreach (var start in used)
+                    var unvisited = new HashSet<Edge>(componentEdges);
+                    foreach (var start in componentEdges)
                     {
-                        if (!visited.Contains(start))
+                        if (!unvisited.Contains(start))
                         {
                             continue;
                         }
@@ -290,7 +290,7 @@ namespace GeoDraftSheets.Core
                             budget.Tick();
                             // Reaching an already consumed edge before returning to start means
                             // the edges do not form a closed cycle.
-                            if (!visited.Remove(e))
+                            if (!unvisited.Remove(e))
                             {
                                 deterministic = false;
                                 break;
@@ -323,13 +323,13 @@ namespace GeoDraftSheets.Core
                     // Perimeter of the ring. Moving each vertex by up to tolerance shifts the area
                     // by about tolerance times perimeter. Example: perimeter 400 and tolerance
                     // 5e-8 allow a mismatch of 1.6e-4.
-                    double differenceBound = Enumerable.Range(0, loop.Count).Sum(
+                    double perimeter = Enumerable.Range(0, loop.Count).Sum(
                         i => (loop[(i + 1) % loop.Count] - loop[i]).Length);
                     // A signed shoelace area preserves signed cancellation.
                     // Verify that arithmetically rather than treating an
                     // order-dependent absolute-area sum as topology.
                     if (Math.Abs(recalculated - expectedArea)
-                        <= tolerance * differenceBound * 8)
+                        <= tolerance * perimeter * 8)
                     {
                         Simplify(loop, tolerance);
                         output.Add(loop.Select(p => p + origin).ToList());
